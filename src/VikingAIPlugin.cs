@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Utils;
 using VikingAI.Configuration;
 using VikingAI.Patches;
 using VikingAI.Telemetry;
@@ -18,8 +17,8 @@ namespace VikingAI
     public class VikingAIPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// The GUID also names the Harmony instance, so UnpatchSelf removes only patches applied
-        /// under it.
+        /// The GUID also names the Harmony instance, so UnpatchAll(ModGuid) removes only patches
+        /// applied under it.
         /// </summary>
         public const string ModGuid = "com.vallerex.vikingai";
         public const string ModName = "VikingAI";
@@ -104,7 +103,7 @@ namespace VikingAI
         {
             // Null-conditional because Awake may have failed before the Harmony instance was
             // created.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(ModGuid);
         }
     }
 }

@@ -13,7 +13,6 @@ using UnityEngine;
 using VikingAI.Configuration;
 using VikingAI.Core;
 using VikingAI.Locomotion;
-using VikingAI.Memory;
 using VikingAI.Profiles;
 using VikingAI.Telemetry;
 
@@ -74,7 +73,7 @@ namespace VikingAI.Navigation
         public static bool TrySolvePath(Vector3 from, Vector3 to, Pathfinding.AgentType agentType, List<Vector3> outPath)
         {
             // Returning false tells the caller to use vanilla pathfinding.
-            if (!ModConfig.ModEnabled.Value || !ModConfig.EnableUnifiedNavGraph.Value) return false;
+            if (!ModConfig.ModEnabled.Value || !ModConfig.EnableHierarchicalNavGraph.Value) return false;
 
             // Derive profile from globally cached Character, or apply a standard generic profile
             Character? actor = CurrentPathingCharacter;

@@ -18,7 +18,8 @@ namespace VikingAI.Navigation
         SteepSlope = 1 << 7,
         Hazard = 1 << 8,
         SiegeBreachLine = 1 << 9,
-        Destructible = 1 << 10
+        Destructible = 1 << 10,
+        Structure = 1 << 11
     }
 
     /// <summary>

@@ -58,7 +58,7 @@ namespace VikingAI.Navigation
             PieceRegistry.QueryWearNTearInRadius(sectorCenter, 26f, _nearbyPieces);
 
             _nearbyFires.Clear();
-            PieceRegistry.QuerySetInRadius(PieceRegistry.Fireplaces, sectorCenter, 26f, _nearbyFires);
+            PieceRegistry.QuerySetInRadius((HashSet<Fireplace>)PieceRegistry.Fireplaces, sectorCenter, 26f, _nearbyFires);
 
             // ── Pass 1: Multi-Layer Vertical Column Physics Scan ──────────────────
             for (int lz = 0; lz < NavSector.Resolution; lz++)

@@ -108,7 +108,7 @@ namespace VikingAI.Patches
             Pathfinding.AgentType agentType,
             ref bool __result)
         {
-            if (!ModConfig.ModEnabled.Value || !ModConfig.EnableUnifiedNavGraph.Value) return;
+            if (!ModConfig.ModEnabled.Value || !ModConfig.EnableHierarchicalNavGraph.Value) return;
 
             var nativeNavPath = _pfPath(__instance);
 

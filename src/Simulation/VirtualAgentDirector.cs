@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;
 using VikingAI.Configuration;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;
 using VikingAI.Configuration;

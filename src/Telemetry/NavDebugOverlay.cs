@@ -97,6 +97,8 @@ namespace VikingAI.Telemetry
 
         private void OnRenderObject()
         {
+            // Nothing queued this frame leaves nothing to draw, so last frame's lines vanish.
+            EnsureFrameCleared();
             if (ActiveMode == DebugDrawMode.Off || _frameLines.Count == 0) return;
             EnsureMaterial();
             if (_lineMaterial == null) return;
@@ -119,6 +121,7 @@ namespace VikingAI.Telemetry
 
         private void OnGUI()
         {
+            EnsureFrameCleared();
             if (ActiveMode == DebugDrawMode.Off) return;
             Camera cam = Utils.GetMainCamera();
             if (cam == null) return;

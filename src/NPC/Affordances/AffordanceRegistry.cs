@@ -123,7 +123,7 @@ public static class AffordanceRegistry
     {
         bestCandidate = default;
 
-        if (profile.Roles == AgentRole.None)
+        if (profile.Roles == NpcRoleFlags.None)
         {
             return false;
         }
@@ -138,7 +138,7 @@ public static class AffordanceRegistry
             IAffordanceProvider provider = _providers[i];
 
             // Filter by role
-            if (provider.RequiredRole != AgentRole.None && (profile.Roles & provider.RequiredRole) == 0)
+            if (provider.RequiredRole != NpcRoleFlags.None && (profile.Roles & provider.RequiredRole) == 0)
             {
                 continue;
             }

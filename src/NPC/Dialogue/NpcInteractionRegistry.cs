@@ -90,7 +90,7 @@ public static class NpcInteractionRegistry
         AgentBehaviorProfile profile = AgentProfileRegistry.GetProfile(__instance);
         // Characters that are neither custom NPCs nor carry any role keep their unmodified hover
         // text.
-        if (!profile.IsCustomNpc && profile.Roles == AgentRole.None) return;
+        if (!profile.IsCustomNpc && profile.Roles == NpcRoleFlags.None) return;
 
         for (int i = 0; i < _handlers.Count; i++)
         {

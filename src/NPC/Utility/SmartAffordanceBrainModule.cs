@@ -47,7 +47,7 @@ namespace VikingAI.NPC.Utility
         public float EvaluateUtility(BaseAI ai, Character character, AgentBehaviorProfile profile)
         {
             // No specialized roles -> no affordance behavior
-            if (profile.Roles == NpcRole.None) return 0f;
+            if (profile.Roles == NpcRoleFlags.None) return 0f;
 
             // High alert safety: if NPC is combat-alerted, yield immediately
             if (ai.IsAlerted()) return 0f;

@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+// Patches and the game's statics are global, so test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VikingAI.Tests
+{
+    /// <summary>
+    /// The host's part for one test: a fresh stand-in world, the loader loading Jötunn and VikingAI with a .cfg
+    /// file of its own, the game's managers and, unless asked otherwise, the local player at the origin.
+    /// Disposing destroys the world, and with it the plug-in, which unpatches.
+    /// </summary>
+    public sealed class TestHost : IDisposable
+    {
+        public readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "vikingai-tests", Guid.NewGuid().ToString("N"));
+        public readonly Player Player;
+        public static float Ground => WorldGenerator.GroundHeight;
+
+        public TestHost(bool withPlayer = true, string configText = null)
+        {
+            StandInEngine.ResetWorld();
+            VikingAI.Telemetry.NavDebugOverlay.ActiveMode = VikingAI.Telemetry.DebugDrawMode.Off;
+            Directory.CreateDirectory(ConfigDir);
+            if (configText != null) File.WriteAllText(ConfigFile, configText);
+            Paths.ConfigPath = ConfigDir;
+            Chainloader.LoadPlugins(typeof(Jotunn.Main), typeof(VikingAIPlugin));
+            ExampleWorld.CreateManagers();
+            if (withPlayer) Player = ExampleWorld.SpawnPlayer(new Vector3(0f, Ground, 0f));
+        }
+
+        public string ConfigFile => Path.Combine(ConfigDir, VikingAIPlugin.ModGuid + ".cfg");
+
+        public static void Frames(int count = 1, float dt = 0.02f) => StandInEngine.RunFrames(count, dt);
+
+        public static string Run(string line)
+        {
+            int before = Console.instance.PrintedLines.Count;
+            Console.instance.TryRunCommand(line);
+            return string.Join("\n", Console.instance.PrintedLines.GetRange(before, Console.instance.PrintedLines.Count - before));
+        }
+
+        public void Dispose()
+        {
+            StandInEngine.ResetWorld();
+            try { Directory.Delete(ConfigDir, true); } catch (IOException) { }
+        }
+    }
+}
