@@ -8,9 +8,17 @@ public class ZDOMan
 
     private Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     private readonly long m_sessionID = 1L;
-    private uint m_nextUid = 1;
+    // Ids keep counting across worlds, so an id from the last world never names an object of this one.
+    private static uint m_nextUid = 1;
 
-    static ZDOMan() { StandInEngine.WorldReset += () => instance = null; }
+    static ZDOMan()
+    {
+        StandInEngine.WorldReset += () =>
+        {
+            if (instance != null) foreach (ZDO zdo in instance.m_objectsByID.Values) zdo.m_valid = false;
+            instance = null;
+        };
+    }
 
     public ZDOMan() => instance = this;
 

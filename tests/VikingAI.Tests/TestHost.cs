@@ -24,6 +24,8 @@ namespace VikingAI.Tests
         public TestHost(bool withPlayer = true, string configText = null)
         {
             StandInEngine.ResetWorld();
+            // Time moves on past every time-keyed cache of the last world (nav sectors rebuild after 12 s).
+            StandInEngine.RunFrame(15f);
             VikingAI.Telemetry.NavDebugOverlay.ActiveMode = VikingAI.Telemetry.DebugDrawMode.Off;
             Directory.CreateDirectory(ConfigDir);
             if (configText != null) File.WriteAllText(ConfigFile, configText);
