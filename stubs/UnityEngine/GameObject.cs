@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: GameObject, Component, Behaviour and MonoBehaviour.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -11,22 +10,18 @@ namespace UnityEngine
         [NonSerialized] internal bool m_activeSelf = true;
         private readonly Transform m_transform;
         private int m_layer;
-        public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, Array.Empty<Type>()) { }
-        public GameObject(string name, params Type[] components)
+        public GameObject(string name)
         {
             this.name = name;
             m_transform = new Transform();
             m_transform.m_gameObject = this;
             m_components.Add(m_transform);
             StandInEngine.s_gameObjects.Add(this);
-            foreach (Type t in components) AddComponent(t);
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
+        public string tag { get; set; } = "Untagged";
         public int layer
         {
             get => m_layer;
@@ -34,7 +29,6 @@ namespace UnityEngine
         }
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {
@@ -43,7 +37,7 @@ namespace UnityEngine
             UpdateTreeState();
         }
 
-        // Sends Awake to behaviours that became active for the first time and OnEnable/OnDisable on changes.
+        // Sends Awake to behaviours that are active for the first time, and OnEnable/OnDisable on changes.
         internal void UpdateTreeState()
         {
             bool active = activeInHierarchy;
@@ -81,12 +75,6 @@ namespace UnityEngine
             return default;
         }
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_components)
-                if (type.IsInstanceOfType(c) && !c.m_destroyed) return c;
-            return null;
-        }
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -95,9 +83,8 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        // Children whose activeSelf is off are skipped unless includeInactive; the object itself is always searched.
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive)
+        // The object itself is always searched; children whose activeSelf is off only with includeInactive.
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             T found = GetComponent<T>();
             if (found != null) return found;
@@ -109,8 +96,7 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
             CollectInChildren(list, includeInactive);
@@ -122,8 +108,7 @@ namespace UnityEngine
             foreach (Transform child in m_transform.m_children)
                 if (!child.m_destroyed && (includeInactive || child.gameObject.m_activeSelf)) child.gameObject.CollectInChildren(list, includeInactive);
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive)
+        public T GetComponentInParent<T>()
         {
             for (Transform t = m_transform; t != null; t = t.m_parent)
             {
@@ -133,13 +118,6 @@ namespace UnityEngine
             return default;
         }
 
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in StandInEngine.s_gameObjects)
-                if (!go.m_destroyed && go.activeInHierarchy && go.name == name) return go;
-            return null;
-        }
-
         internal void DestroyComponent(Component c)
         {
             if (c is MonoBehaviour mb) StandInEngine.SendDestroy(mb);
@@ -147,6 +125,7 @@ namespace UnityEngine
             m_components.Remove(c);
         }
 
+        // OnDisable/OnDestroy go to every behaviour of the tree first, then the whole tree is marked destroyed.
         internal void DestroyTree()
         {
             var all = new List<GameObject>();
@@ -172,20 +151,14 @@ namespace UnityEngine
     {
         [NonSerialized] internal GameObject m_gameObject;
         public GameObject gameObject => m_gameObject;
-        public Transform transform => m_gameObject?.transform;
+        public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-        public bool CompareTag(string tag) => m_gameObject.tag == tag;
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
@@ -204,44 +177,8 @@ namespace UnityEngine
         public bool isActiveAndEnabled => !m_destroyed && m_enabled && gameObject.activeInHierarchy;
     }
 
-    public sealed class Coroutine
-    {
-        internal readonly MonoBehaviour m_owner;
-        internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
-        internal float m_waitUntil;
-        internal bool m_done;
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_stack.Push(routine); }
-    }
-
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_seconds;
-        public WaitForSeconds(float seconds) { m_seconds = seconds; }
-    }
-
     public class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal bool m_awoken, m_started, m_enableSent;
-
-        public void Invoke(string methodName, float time) => StandInEngine.s_invokes.Add(new StandInEngine.Invocation(this, methodName, Time.time + time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StandInEngine.s_invokes.Add(new StandInEngine.Invocation(this, methodName, Time.time + time, repeatRate));
-        public void CancelInvoke() => StandInEngine.s_invokes.RemoveAll(i => i.Target == this);
-        public void CancelInvoke(string methodName) => StandInEngine.s_invokes.RemoveAll(i => i.Target == this && i.Method == methodName);
-        public bool IsInvoking(string methodName) => StandInEngine.s_invokes.Exists(i => i.Target == this && i.Method == methodName);
-
-        // A coroutine runs to its first yield at once, then resumes after Update each frame (WaitForSeconds waits on Time.time).
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            var co = new Coroutine(this, routine);
-            StandInEngine.s_coroutines.Add(co);
-            StandInEngine.Step(co);
-            return co;
-        }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_done = true; }
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine co in StandInEngine.s_coroutines) if (co.m_owner == this) co.m_done = true;
-        }
     }
 }

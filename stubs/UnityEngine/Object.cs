@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -16,7 +16,7 @@ namespace UnityEngine
     public class Object
     {
         private static int s_nextId;
-        [NonSerialized] internal int m_instanceId;
+        [NonSerialized] internal readonly int m_instanceId;
         [NonSerialized] internal bool m_destroyed;
         [NonSerialized] private string m_name = "";
         public HideFlags hideFlags;
@@ -31,23 +31,19 @@ namespace UnityEngine
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
         public override string ToString() => m_destroyed ? "null" : $"{name} ({GetType().FullName})";
 
+        // A destroyed object compares equal to null and converts to false, as in Unity.
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
-        public static bool operator ==(Object a, Object b)
+        public static bool operator ==(Object x, Object y)
         {
-            bool an = IsNull(a), bn = IsNull(b);
-            return an || bn ? an && bn : ReferenceEquals(a, b);
+            bool xn = IsNull(x), yn = IsNull(y);
+            return xn || yn ? xn && yn : ReferenceEquals(x, y);
         }
-        public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
+        public static bool operator !=(Object x, Object y) => !(x == y);
+        public static implicit operator bool(Object exists) => !IsNull(exists);
         public override bool Equals(object other) => ReferenceEquals(this, other) || (other == null && m_destroyed);
         public override int GetHashCode() => m_instanceId;
 
-        // Destroy acts at once (Unity defers it to the end of the frame); with t > 0 it acts in the first frame at or after Time.time + t.
-        public static void Destroy(Object obj, float t)
-        {
-            if (t <= 0f) Destroy(obj);
-            else if (!IsNull(obj)) StandInEngine.s_delayedDestroys.Add((obj, Time.time + t));
-        }
+        // Destroy acts at once here (Unity defers it to the end of the frame).
         public static void Destroy(Object obj) => DestroyImmediate(obj);
         public static void DestroyImmediate(Object obj)
         {
@@ -61,53 +57,21 @@ namespace UnityEngine
             }
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, position, rotation);
 
-        public static T FindObjectOfType<T>() where T : Object
+        // Copies the GameObject (of a component: its GameObject) with children and components; the copy gets Awake if active.
+        private static T Clone<T>(T original, Vector3? pos, Quaternion? rot) where T : Object
         {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            var result = new List<T>();
-            foreach (GameObject go in StandInEngine.s_gameObjects.ToArray())
-            {
-                if (go.m_destroyed || !go.activeInHierarchy) continue;
-                if (go is T tg) result.Add(tg);
-                foreach (Component c in go.m_components)
-                    if (c is T tc && !c.m_destroyed && (!(c is Behaviour b) || b.enabled)) result.Add(tc);
-            }
-            return result.ToArray();
-        }
-
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null, null, true);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, null, null, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => Clone(original, null, null, parent, instantiateInWorldSpace);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, position, rotation, null, true);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, position, rotation, parent, true);
-
-        private static T Clone<T>(T original, Vector3? pos, Quaternion? rot, Transform parent, bool worldSpace) where T : Object
-        {
-            if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
-            if (srcGo == null)
-            {
-                Object copy = original is Material m ? new Material(m) : (Object)Activator.CreateInstance(original.GetType(), true);
-                if (!(original is Material)) CopyFields(original, copy, new Dictionary<object, object>(ReferenceEqualityComparer.Instance));
-                copy.name = original.name + "(Clone)";
-                return (T)copy;
-            }
-
+            GameObject src = original as GameObject ?? (original as Component)?.gameObject;
+            if (src == null) throw new ArgumentException("The Object you want to instantiate is null or not a GameObject or Component.");
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var pairs = new List<(Component src, Component dst)>();
-            Transform srcT = srcGo.transform;
-            GameObject root = CopyTree(srcGo, parent, map, pairs);
-            root.name = srcGo.name + "(Clone)";
-            Transform rt = root.transform;
-            if (pos.HasValue) { rt.position = pos.Value; rt.rotation = rot.Value; }
-            else if (parent == null || worldSpace) { rt.position = srcT.position; rt.rotation = srcT.rotation; }
-            foreach (var (src, dst) in pairs) CopyFields(src, dst, map);
+            GameObject root = CopyTree(src, null, map, pairs);
+            root.name = src.name + "(Clone)";
+            root.transform.position = pos ?? src.transform.position;
+            root.transform.rotation = rot ?? src.transform.rotation;
+            foreach (var (s, d) in pairs) CopyFields(s, d, map);
             root.UpdateTreeState();
             return (T)map[original];
         }
@@ -137,8 +101,9 @@ namespace UnityEngine
 
         private static readonly object Skip = new object();
 
-        // Like Unity's serializer: public and [SerializeField] fields (and the engine's own state) are copied;
-        // lists, arrays and plain classes by value, engine objects by reference re-pointed into the copy.
+        // Like Unity's serializer: public and [SerializeField] fields (and the engine's own state) are copied, other
+        // fields keep their initial values; lists, arrays and plain classes by value, engine objects by reference,
+        // re-pointed to the copy when they lead inside the copied hierarchy.
         private static void CopyFields(object src, object dst, Dictionary<object, object> map)
         {
             for (Type t = src.GetType(); t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
@@ -146,7 +111,7 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsInitOnly || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
-                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null && t.Namespace != "UnityEngine") continue;
+                    if (!f.IsPublic && !f.IsDefined(typeof(SerializeField)) && t.Namespace != "UnityEngine") continue;
                     object v = CopyValue(f.GetValue(src), map);
                     if (v != Skip) f.SetValue(dst, v);
                 }
