@@ -151,7 +151,7 @@ namespace VikingAI.Core
             if (go.TryGetComponent<Door>(out var d)) _doors.Add(d);
             if (go.TryGetComponent<WearNTear>(out var w)) _wearNTears.Add(w);
             if (go.TryGetComponent<Smelter>(out var s)) _smelters.Add(s);
-            if (go.TryGetComponent<Container>(out var c)) _containers.Add(c);
+            if (go.TryGetComponent<Container>(out var c) && c.GetComponentInParent<Character>() == null && c.GetComponent<Incinerator>() == null) _containers.Add(c);
             if (go.TryGetComponent<Fireplace>(out var f)) _fireplaces.Add(f);
             if (go.TryGetComponent<Plant>(out var pl)) _plants.Add(pl);
             if (go.TryGetComponent<Bed>(out var b)) _beds.Add(b);

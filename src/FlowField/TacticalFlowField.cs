@@ -194,8 +194,7 @@ namespace VikingAI.FlowField
                     }
 
                     // Finds the cheapest neighbour to use as a fallback direction. While the loop
-                    // runs, currentCost is lowered to that neighbour's cost, and the lowered value
-                    // is used below.
+                    // runs, currentCost is lowered to that neighbour's cost.
                     Vector3 normalDir = Vector3.zero;
                     for (int i = 0; i < 8; i++)
                     {
@@ -213,11 +212,11 @@ namespace VikingAI.FlowField
                     }
 
                     // Takes central differences over the four orthogonal neighbours. A neighbour
-                    // that is off the grid or unreached takes the lowered currentCost instead.
-                    float cL = x > 0 && _integrationCost[idx - 1] < float.MaxValue / 2f ? _integrationCost[idx - 1] : currentCost;
-                    float cR = x < GridSize - 1 && _integrationCost[idx + 1] < float.MaxValue / 2f ? _integrationCost[idx + 1] : currentCost;
-                    float cB = z > 0 && _integrationCost[idx - GridSize] < float.MaxValue / 2f ? _integrationCost[idx - GridSize] : currentCost;
-                    float cF = z < GridSize - 1 && _integrationCost[idx + GridSize] < float.MaxValue / 2f ? _integrationCost[idx + GridSize] : currentCost;
+                    // that is off the grid or unreached takes the cell's own cost instead.
+                    float cL = x > 0 && _integrationCost[idx - 1] < float.MaxValue / 2f ? _integrationCost[idx - 1] : _integrationCost[idx];
+                    float cR = x < GridSize - 1 && _integrationCost[idx + 1] < float.MaxValue / 2f ? _integrationCost[idx + 1] : _integrationCost[idx];
+                    float cB = z > 0 && _integrationCost[idx - GridSize] < float.MaxValue / 2f ? _integrationCost[idx - GridSize] : _integrationCost[idx];
+                    float cF = z < GridSize - 1 && _integrationCost[idx + GridSize] < float.MaxValue / 2f ? _integrationCost[idx + GridSize] : _integrationCost[idx];
 
                     // The gradient points towards cheaper cells, that is, towards the target.
                     // Example: cL = 10, cR = 6 and cB = cF = 8 give (4, 0, 0), which normalises to

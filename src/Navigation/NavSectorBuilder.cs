@@ -44,9 +44,11 @@ namespace VikingAI.Navigation
 
             // Gather spatial caches for fast interior proximity flags
             // Offset scan center to the geometric center of sector cell array
-            // (sector is 32m x 32m, so its center is origin + 16m)
+            // (sector is 32m x 32m, so its center is origin + 16m), at the ground height there,
+            // since the radius queries below measure 3D distance
             Vector3 sectorCenter = new Vector3(
                 sector.OriginWorld.x + 16f, 0f, sector.OriginWorld.z + 16f);
+            if (ZoneSystem.instance != null) ZoneSystem.instance.GetGroundHeight(sectorCenter, out sectorCenter.y);
             
             // A 26 m radius from the center covers the corners of the 32 m square, whose
             // half-diagonal is about 22.6 m, and leaves a few meters for doors and fires just

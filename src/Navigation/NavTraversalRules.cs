@@ -11,8 +11,8 @@ namespace VikingAI.Navigation
         public bool TryEvaluateEdge(Character agent, AgentBehaviorProfile profile, in NavCell from, in NavCell to, float horizontalDistance, out float costMultiplier)
         {
             costMultiplier = 1.0f;
-            // Doorways and destructible cells belong to their own rules and are rejected here.
-            if (!to.IsWalkable || to.IsDoorway || to.IsDestructible) return false;
+            // Doorways, destructible and water cells belong to their own rules and are rejected here.
+            if (!to.IsWalkable || to.IsDoorway || to.IsDestructible || to.IsWater) return false;
             if (Mathf.Abs(to.FloorY - from.FloorY) > 0.65f) return false; // Disallow steep vertical steps via ground walk
             // Hazard takes precedence over a steep slope when a cell has both flags.
             if ((to.Flags & NavSurfaceFlags.Hazard) != 0) costMultiplier = 8.0f; // Heavy penalty over lava/fire

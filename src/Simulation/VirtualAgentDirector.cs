@@ -227,6 +227,8 @@ public sealed class PatrolVirtualTask : IVirtualAgentTask
                 {
                     zdo.Set(ZdoKeyPatrolAnchor, npc.transform.position);
                 }
+                // The director reads roles from the ZDO while the instance is unloaded.
+                if (zdo.GetInt(AgentProfileRegistry.ZdoKeyRoleFlags, 0) == 0) zdo.Set(AgentProfileRegistry.ZdoKeyRoleFlags, (int)profile.Roles);
             }
         }
 

@@ -46,11 +46,14 @@ namespace UnityEngine
                     if (b.m_started && b.isActiveAndEnabled) Send(b, message);
         }
 
-        // Destroys every object (OnDestroy sent), resets the physics ignore pairs, the GL and GUI records and
+        // Destroys every object (OnDestroy sent), newest first so the world goes while the plug-ins loaded before it
+        // still stand (in the game they outlive a world), resets the physics ignore pairs, the GL and GUI records and
         // RenderSettings.sun, then raises WorldReset so the game stand-ins clear their statics.
         public static void ResetWorld()
         {
-            foreach (GameObject go in s_gameObjects.ToArray())
+            GameObject[] roots = s_gameObjects.ToArray();
+            Array.Reverse(roots);
+            foreach (GameObject go in roots)
                 if (!go.m_destroyed && go.transform.m_parent == null) go.DestroyTree();
             foreach (Object o in s_others) o.m_destroyed = true;
             s_gameObjects.Clear();

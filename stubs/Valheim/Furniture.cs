@@ -32,14 +32,9 @@ public class Container : MonoBehaviour
     public int m_width = 3;
     public int m_height = 2;
 
-    private ZNetView m_nview;
     private Inventory m_inventory;
 
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        m_inventory = new Inventory(m_name, null, m_width, m_height);
-    }
+    private void Awake() => m_inventory = new Inventory(m_name, null, m_width, m_height);
 
     public Inventory GetInventory() => m_inventory;
 }

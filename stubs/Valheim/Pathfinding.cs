@@ -8,8 +8,10 @@ public class Pathfinding : MonoBehaviour
 {
     public enum AgentType
     {
-        Humanoid, TrollSize, HugeSize, HorseSize, Wolf, GoblinBruteSize, HumanoidBigNoSwim, Abomination, SeekerQueen,
+        Humanoid, TrollSize, HugeSize, HorseSize, HumanoidNoSwim, Wolf, GoblinBruteSize, HumanoidBigNoSwim, Abomination, SeekerQueen,
     }
+
+    private const float c_tileSize = 64f;
 
     public static Pathfinding instance;
 
@@ -45,8 +47,6 @@ public class Pathfinding : MonoBehaviour
         m_buildOperation.isDone = !pending;
     }
 
-    private const float c_tileSize = 64f;
-
     private static Vector2Int GetTile(Vector3 point) =>
         new Vector2Int(Mathf.FloorToInt(point.x / c_tileSize), Mathf.FloorToInt(point.z / c_tileSize));
 
@@ -65,8 +65,11 @@ public class Pathfinding : MonoBehaviour
         m_buildOperation = new AsyncOperation { isDone = true };
         m_tiles.Add(tile);
         BuiltTileCount++;
-        foreach (Vector2Int step in new[] { new Vector2Int(-1, 0), new Vector2Int(1, 0), new Vector2Int(0, -1), new Vector2Int(0, 1) })
-            if (m_tiles.Contains(tile + step)) ConnectAlongEdge(tile, tile + step);
+        foreach (var (dx, dy) in new[] { (-1, 0), (1, 0), (0, -1), (0, 1) })
+        {
+            var neighbour = new Vector2Int(tile.x + dx, tile.y + dy);
+            if (m_tiles.Contains(neighbour)) ConnectAlongEdge(tile, neighbour);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -49,6 +49,6 @@ public class WearNTear : MonoBehaviour
         if (!m_nview.IsOwner()) return;
         float health = GetHealth() - hit.GetTotalDamage();
         m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Max(0f, health));
-        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+        if (health <= 0f) Destroy(gameObject); // its ZNetView takes the ZDO along
     }
 }
