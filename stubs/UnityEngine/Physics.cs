@@ -17,10 +17,8 @@ namespace UnityEngine
 
         private int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(s_names, layerName);
         public static int GetMask(params string[] layerNames)
         {
@@ -41,7 +39,6 @@ namespace UnityEngine
         public float distance;
         internal Collider m_Collider;
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
     }
 
     public class Collider : Component

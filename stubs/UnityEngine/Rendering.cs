@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace UnityEngine.Rendering
 {
     public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum CullMode { Off = 0 }
 }
 
 namespace UnityEngine

@@ -15,8 +15,6 @@ namespace UnityEngine
         internal Transform() { }
 
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
-        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.normalized; }
-        public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
 
         public Vector3 position
         {
@@ -28,7 +26,6 @@ namespace UnityEngine
             get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
             set => m_localRotation = (m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value).normalized;
         }
-        public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 position)
@@ -43,8 +40,6 @@ namespace UnityEngine
             Vector3 s = m_localScale;
             return new Vector3(s.x != 0f ? p.x / s.x : 0f, s.y != 0f ? p.y / s.y : 0f, s.z != 0f ? p.z / s.z : 0f);
         }
-
-        public Transform parent => m_parent;
 
         // Keeps the world position and rotation when worldPositionStays, else the local ones; then sends
         // Awake/OnEnable/OnDisable as the new parent makes the object active or inactive.

@@ -35,8 +35,6 @@ public class Container : MonoBehaviour
     private Inventory m_inventory;
 
     private void Awake() => m_inventory = new Inventory(m_name, null, m_width, m_height);
-
-    public Inventory GetInventory() => m_inventory;
 }
 
 // Marks a container that destroys what is put in it.

@@ -8,7 +8,6 @@ public class Humanoid : Character
     [Serializable]
     public class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 

@@ -10,7 +10,7 @@ public class ItemDrop : MonoBehaviour
         public enum ItemType
         {
             None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, Hands, Trophy,
-            TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool,
+            TwoHandedWeapon, Torch, Misc, Shoulder,
         }
 
         public class SharedData

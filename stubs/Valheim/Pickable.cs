@@ -41,11 +41,9 @@ public class Pickable : MonoBehaviour
 
 public class Plant : MonoBehaviour
 {
-    public float m_growTime = 3000f;
-
     private ZNetView m_nview;
 
-    // A new plant stamps its planting time; it has grown once m_growTime seconds of world time have passed.
+    // A new plant stamps its planting time.
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();

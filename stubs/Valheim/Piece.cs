@@ -8,8 +8,6 @@ public class Piece : MonoBehaviour
     private static List<Piece> s_allPieces = new List<Piece>();
     private static readonly int s_placedTime = "placedTime".GetStableHashCode();
 
-    public string m_name = "";
-
     private ZNetView m_nview;
     private long m_creator;
 
@@ -38,6 +36,4 @@ public class Piece : MonoBehaviour
         m_creator = uid;
         if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
     }
-
-    public long GetCreator() => m_creator;
 }

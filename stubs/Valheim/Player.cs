@@ -38,8 +38,6 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
     public long GetPlayerID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(s_playerIdKey) : 0L;
 
-    public static List<Player> GetAllPlayers() => s_players;
-
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
     {
         Player closest = null;
@@ -54,7 +52,6 @@ public class Player : Humanoid
     }
 
     public bool InDebugFlyMode() => m_debugFly;
-    public void ToggleDebugFly() => m_debugFly = !m_debugFly;
     public bool InGhostMode() => m_ghostMode;
     public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
 

@@ -5,7 +5,6 @@ using UnityEngine;
 // The world's global keys (only the ones read here; src/ reads NoMonsters as (GlobalKeys)30).
 public enum GlobalKeys
 {
-    PassiveMobs = 24,
     NoMonsters = 30,
 }
 
