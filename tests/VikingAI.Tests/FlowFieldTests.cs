@@ -35,13 +35,7 @@ namespace VikingAI.Tests
             ExampleWorld.PlacePiece<WearNTear>("stone_wall", At(0f, 5.5f), new Vector3(8f, 2f, 0.6f));
             for (int x = -3; x <= 3; x += 2)
                 for (int k = 0; k < 4; k++)
-                {
-                    var go = new GameObject("Neck") { layer = LayerMask.NameToLayer("character") };
-                    go.transform.position = At(x, -5f);
-                    go.AddComponent<CapsuleCollider>();
-                    go.AddComponent<ZNetView>();
-                    go.AddComponent<Character>();
-                }
+                    TestHost.SpawnCreature<Character>("Neck", At(x, -5f), withAI: false);
             TestHost.Frames(1);
 
             TacticalFlowField field = TacticalFlowField.GetOrUpdateForTarget(host.Player);

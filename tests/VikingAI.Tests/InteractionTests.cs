@@ -34,15 +34,9 @@ namespace VikingAI.Tests
 
         private static Character TamedWolf(Vector3 pos)
         {
-            var go = new GameObject("Wolf") { layer = LayerMask.NameToLayer("character") };
-            go.transform.position = pos;
-            go.AddComponent<CapsuleCollider>();
-            go.AddComponent<ZNetView>();
-            var wolf = go.AddComponent<Character>();
+            var wolf = TestHost.SpawnCreature<Character>("Wolf", pos);
             wolf.m_name = "$enemy_wolf";
-            wolf.m_faction = Character.Faction.ForestMonsters;
-            go.AddComponent<MonsterAI>().m_randomMoveRange = 0f;
-            go.AddComponent<Tameable>();
+            wolf.gameObject.AddComponent<Tameable>();
             wolf.SetTamed(true);
             return wolf;
         }

@@ -13,17 +13,7 @@ namespace VikingAI.Tests
     {
         public static T Spawn<T>(string name, Vector3 pos, AgentBehaviorProfile profile = null, Character.Faction faction = Character.Faction.Players) where T : Character
         {
-            var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
-            go.transform.position = pos;
-            var capsule = go.AddComponent<CapsuleCollider>();
-            capsule.height = 1.8f;
-            capsule.center = new Vector3(0f, 0.9f, 0f);
-            go.AddComponent<ZNetView>();
-            T c = go.AddComponent<T>();
-            c.m_name = name;
-            c.m_faction = faction;
-            c.m_health = 50f;
-            go.AddComponent<MonsterAI>().m_randomMoveRange = 0f;
+            T c = TestHost.SpawnCreature<T>(name, pos, faction);
             if (profile != null) AgentProfileRegistry.SetInstanceProfile(c, profile);
             return c;
         }

@@ -29,22 +29,9 @@ namespace VikingAI.Tests
             return wall;
         }
 
-        private static MonsterAI Creature(string name, Vector3 pos, Pathfinding.AgentType agentType = Pathfinding.AgentType.Humanoid)
-        {
-            var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
-            go.transform.position = pos;
-            go.AddComponent<CapsuleCollider>();
-            go.AddComponent<ZNetView>();
-            go.AddComponent<Humanoid>().m_faction = Character.Faction.ForestMonsters;
-            var ai = go.AddComponent<MonsterAI>();
-            ai.m_randomMoveRange = 0f;
-            ai.m_pathAgentType = agentType;
-            return ai;
-        }
-
         private static MonsterAI Npc(Vector3 pos, AgentBehaviorProfile profile, Pathfinding.AgentType agentType = Pathfinding.AgentType.Humanoid)
         {
-            MonsterAI ai = Creature("test_npc", pos, agentType);
+            var ai = TestHost.SpawnCreature<Humanoid>("test_npc", pos, agentType: agentType).GetComponent<MonsterAI>();
             AgentProfileRegistry.SetInstanceProfile(ai.GetComponent<Character>(), profile);
             return ai;
         }
@@ -183,7 +170,7 @@ namespace VikingAI.Tests
             WallWithGap();
             ExampleWorld.PlacePiece<Door>("wood_door", At(6f, 5f), new Vector3(2f, 2.5f, 0.2f));
             MonsterAI npc = Npc(At(6f, 0f), AgentBehaviorProfile.CreateCompanionDefault());
-            MonsterAI greyling = Creature("Greyling", At(6f, 0f));
+            var greyling = TestHost.SpawnCreature<Humanoid>("Greyling", At(6f, 0f)).GetComponent<MonsterAI>();
             ModConfig.VanillaEnemiesBreachWeakWalls.Value = false;
 
             Assert.True(npc.HavePath(At(6f, 90f)));
@@ -208,7 +195,7 @@ namespace VikingAI.Tests
         {
             using var host = new TestHost();
             Wall(-30f, 30f, 5f);
-            MonsterAI greyling = Creature("Greyling", At(0f, 0f));
+            var greyling = TestHost.SpawnCreature<Humanoid>("Greyling", At(0f, 0f)).GetComponent<MonsterAI>();
             ModConfig.VanillaEnemiesBreachWeakWalls.Value = false;
             var rules = AccessTools.StaticFieldRefAccess<List<INavTraversalRule>>(AccessTools.Field(typeof(NavGraphManager), "_rules"));
             try

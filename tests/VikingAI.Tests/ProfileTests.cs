@@ -8,29 +8,12 @@ namespace VikingAI.Tests
     // Job 29: behaviour profiles.
     public class ProfileTests
     {
-        // A vanilla creature as the game builds one, its AI's agent type set before it wakes.
-        private static T Creature<T>(string name, Vector3 pos, Pathfinding.AgentType agentType) where T : Character
-        {
-            var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
-            go.SetActive(false);
-            go.transform.position = pos;
-            go.AddComponent<CapsuleCollider>();
-            go.AddComponent<ZNetView>();
-            T c = go.AddComponent<T>();
-            c.m_faction = Character.Faction.ForestMonsters;
-            var ai = go.AddComponent<MonsterAI>();
-            ai.m_pathAgentType = agentType;
-            ai.m_randomMoveRange = 0f;
-            go.SetActive(true);
-            return c;
-        }
-
         [Fact]
         public void VanillaDefault_FromAgentTypeAndConfig_SwitchesReadOnEachLookup_TamedFromConfig()
         {
             using var host = new TestHost();
-            var greydwarf = Creature<Humanoid>("Greydwarf(Clone)", new Vector3(40f, TestHost.Ground, 0f), Pathfinding.AgentType.Humanoid);
-            var troll = Creature<Character>("Troll(Clone)", new Vector3(0f, TestHost.Ground, 40f), Pathfinding.AgentType.TrollSize);
+            var greydwarf = TestHost.SpawnCreature<Humanoid>("Greydwarf(Clone)", new Vector3(40f, TestHost.Ground, 0f));
+            var troll = TestHost.SpawnCreature<Character>("Troll(Clone)", new Vector3(0f, TestHost.Ground, 40f), agentType: Pathfinding.AgentType.TrollSize);
             TestHost.Frames(2);
 
             AgentBehaviorProfile g = AgentProfileRegistry.GetProfile(greydwarf);

@@ -10,25 +10,8 @@ namespace VikingAI.Tests
     public class SensesTests
     {
         // A creature as the game builds one; yaw 180 faces the player at the origin from +z. Without AI it only stands.
-        internal static Humanoid Spawn(Vector3 pos, float yaw = 180f, Character.Faction faction = Character.Faction.ForestMonsters, bool withAI = true, string name = "Greyling")
-        {
-            var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
-            go.SetActive(false);
-            go.transform.position = pos;
-            go.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
-            var capsule = go.AddComponent<CapsuleCollider>();
-            capsule.radius = 0.4f;
-            capsule.height = 1.6f;
-            capsule.center = new Vector3(0f, 0.8f, 0f);
-            go.AddComponent<ZNetView>();
-            var c = go.AddComponent<Humanoid>();
-            c.m_name = name;
-            c.m_faction = faction;
-            c.m_health = 200f;
-            if (withAI) go.AddComponent<MonsterAI>().m_randomMoveRange = 0f;
-            go.SetActive(true);
-            return c;
-        }
+        internal static Humanoid Spawn(Vector3 pos, float yaw = 180f, Character.Faction faction = Character.Faction.ForestMonsters, bool withAI = true, string name = "Greyling") =>
+            TestHost.SpawnCreature<Humanoid>(name, pos, faction, 200f, withAI, yaw);
 
         internal static Vector3 At(float x, float z, float y = float.NaN) => new Vector3(x, float.IsNaN(y) ? TestHost.Ground : y, z);
         internal static MonsterAI AI(Character c) => (MonsterAI)c.GetBaseAI();

@@ -39,6 +39,32 @@ namespace VikingAI.Tests
 
         public static void Frames(int count = 1, float dt = 0.02f) => StandInEngine.RunFrames(count, dt);
 
+        // A creature as the game builds one, woken only once all is set (so its profile sees its AI and agent type).
+        public static T SpawnCreature<T>(string name, Vector3 pos, Character.Faction faction = Character.Faction.ForestMonsters, float health = 50f,
+            bool withAI = true, float yaw = 0f, Pathfinding.AgentType agentType = Pathfinding.AgentType.Humanoid) where T : Character
+        {
+            var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
+            go.SetActive(false);
+            go.transform.position = pos;
+            go.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+            var capsule = go.AddComponent<CapsuleCollider>();
+            capsule.height = 1.8f;
+            capsule.center = new Vector3(0f, 0.9f, 0f);
+            go.AddComponent<ZNetView>();
+            T c = go.AddComponent<T>();
+            c.m_name = name;
+            c.m_faction = faction;
+            c.m_health = health;
+            if (withAI)
+            {
+                var ai = go.AddComponent<MonsterAI>();
+                ai.m_randomMoveRange = 0f;
+                ai.m_pathAgentType = agentType;
+            }
+            go.SetActive(true);
+            return c;
+        }
+
         public static string Run(string line)
         {
             int before = Console.instance.PrintedLines.Count;
