@@ -89,7 +89,9 @@ namespace VikingAI.Navigation
         public bool TryEvaluateEdge(Character agent, AgentBehaviorProfile profile, in NavCell from, in NavCell to, float horizontalDistance, out float costMultiplier)
         {
             costMultiplier = 1.0f;
-            if (!to.IsDestructible || !profile.AllowSiegeBreachPathing) return false;
+            if (!profile.AllowSiegeBreachPathing) return false;
+            // The step out of a breakable cell onto walkable ground beyond it: the way through once the wall is broken.
+            if (!to.IsDestructible) return from.IsDestructible && to.IsWalkable && !to.IsDoorway && !to.IsWater;
             // Damage per second is floored at 5 to avoid dividing by zero or a tiny estimate; e.g.
             // 200 HP at 5 dps adds 40 to the 2.5 base.
             float dps = Mathf.Max(5f, profile.StructuralDpsEstimate);

@@ -29,7 +29,9 @@ public sealed class PatrolVirtualTask : IVirtualAgentTask
         if (!agentZdo.IsValid() || !agentZdo.IsOwner()) return;
 
         // 绕锚点沿圆形巡逻
-        Vector3 center = agentZdo.GetVec3(_zdoPatrolCenter, agentZdo.GetPosition());
+        Vector3 center = agentZdo.GetVec3(_zdoPatrolCenter, Vector3.zero);
+        // A zero vector means no anchor is stored: the current position becomes the anchor.
+        if (center == Vector3.zero) agentZdo.Set(_zdoPatrolCenter, center = agentZdo.GetPosition());
         float phase = agentZdo.GetFloat(_zdoPatrolPhase, 0f);
         // The phase advances 0.25 radians per second, so a full 6 metre circle takes about 25
         // seconds. The phase is stored so it resumes from where it stopped.

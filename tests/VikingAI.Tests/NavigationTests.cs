@@ -137,16 +137,16 @@ namespace VikingAI.Tests
         }
 
         [Fact]
-        public void SiegeBreach_CrossesTheWallWhereItIsWeakest()
+        public void SiegeBreach_VanillaCreatureCrossesTheWallWhereItIsWeakest()
         {
             using var host = new TestHost();
             Wall(-30f, 0f, 5f, health: 1000f);
             Wall(0f, 30f, 5f, health: 50f);
-            AgentBehaviorProfile breacher = AgentBehaviorProfile.CreateCompanionDefault();
-            breacher.AllowSiegeBreachPathing = true;
-            MonsterAI npc = Npc(At(-3f, 0f), breacher);
+            var greyling = TestHost.SpawnCreature<Humanoid>("Greyling", At(-3f, 0f)).GetComponent<MonsterAI>();
 
-            Assert.InRange(CrossingX(FindPath(npc, At(-3f, 10f)), 5f), 0f, 30f);
+            List<Vector3> path = FindPath(greyling, At(-3f, 10f));
+            Assert.InRange(CrossingX(path, 5f), 0f, 30f);
+            Assert.Equal(At(-3f, 10f), path[path.Count - 1]);
         }
 
         [Fact]

@@ -186,8 +186,10 @@ namespace VikingAI.Tests
             Assert.Contains("OnAgentRestored handler failed: System.InvalidOperationException: boom", output.ToString());
             Assert.Contains("Restored 2 persisted agent ZDO(s) after world load.", output.ToString());
 
+            // The saved guard had no anchor: it patrols round where it stood.
             TestHost.Frames(100);
-            Assert.NotEqual(savedPos, saved.GetPosition());
+            Assert.Equal(savedPos, saved.GetVec3(VirtualAgentDirector.ZdoKeyPatrolAnchor, Vector3.zero));
+            Assert.Equal(6f, SimWorld.Flat(savedPos, saved.GetPosition()), 3);
             Assert.Null(ZNetScene.instance.FindInstance(plain));
         }
 
