@@ -79,10 +79,10 @@ namespace VikingAI.Navigation
                     {
                         var hit = _rayHits[i];
 
-                        // Hits no higher than 0.4 m above the terrain count as floor candidates.
+                        // Hits no higher than 2.5 m above the terrain count as floor candidates.
                         // Among these, a lower hit still replaces the current one if it is within
                         // 0.2 m of it.
-                        if (hit.point.y <= baseGroundY + 0.4f)
+                        if (hit.point.y <= baseGroundY + 2.5f)
                         {
                             if (hit.point.y >= bestFloorY - 0.2f)
                             {
@@ -91,7 +91,15 @@ namespace VikingAI.Navigation
                                 hitCollider = hit.collider;
                             }
                         }
-                        else if (hit.point.y > bestFloorY + 1.8f && hit.normal.y > 0.5f)
+                    }
+
+                    // Overhead hits are judged in a loop of their own, against the final floor,
+                    // since the hits come in no set order.
+                    for (int i = 0; i < hitCount; i++)
+                    {
+                        var hit = _rayHits[i];
+                        if (hit.point.y <= baseGroundY + 2.5f) continue;
+                        if (hit.point.y > bestFloorY + 1.8f && hit.normal.y > 0.5f)
                         {
                             if (hit.point.y > bestCeilingY)
                             {
@@ -237,6 +245,7 @@ namespace VikingAI.Navigation
                     CheckNeighborStep(ref cell, cells[NavSector.GetIndex(x - 1, z)], 1.0f);
                     CheckNeighborStep(ref cell, cells[NavSector.GetIndex(x, z - 1)], 1.0f);
                     CheckNeighborStep(ref cell, cells[NavSector.GetIndex(x - 1, z - 1)], 1.414f);
+                    CheckNeighborStep(ref cell, cells[NavSector.GetIndex(x + 1, z - 1)], 1.414f);
                 }
             }
 
@@ -252,6 +261,7 @@ namespace VikingAI.Navigation
                     CheckNeighborStep(ref cell, cells[NavSector.GetIndex(x + 1, z)], 1.0f);
                     CheckNeighborStep(ref cell, cells[NavSector.GetIndex(x, z + 1)], 1.0f);
                     CheckNeighborStep(ref cell, cells[NavSector.GetIndex(x + 1, z + 1)], 1.414f);
+                    CheckNeighborStep(ref cell, cells[NavSector.GetIndex(x - 1, z + 1)], 1.414f);
                 }
             }
         }

@@ -114,13 +114,22 @@ namespace VikingAI.Navigation
                                 col0 = hit.collider;
                             }
                         }
-                        else if (hit.point.y > floor0 + 1.8f)
+                    }
+
+                    // Overhead hits are judged in a loop of their own, against the final floor,
+                    // since the hits come in no set order.
+                    for (int i = 0; i < hitCount; i++)
+                    {
+                        RaycastHit hit = _rayHits[i];
+                        if (hit.normal.y < 0.5f || IsRoof(hit.collider)) continue;
+                        if (hit.point.y >= terrainY - 0.4f && hit.point.y <= terrainY + 2.5f) continue;
+                        if (hit.point.y > floor0 + 1.8f)
                         {
                             // Structure above ground (bridge roof / ramparts / floor)
                             if (ceiling0 == float.MinValue || hit.point.y < ceiling0)
                             {
                                 // Outside the floor band, only hits more than 1.8 m above the
-                                // current floor count as overhead, and the lowest of them is kept
+                                // final floor count as overhead, and the lowest of them is kept
                                 // as the ceiling.
                                 ceiling0 = hit.point.y; // Ceiling constraint
                             }
@@ -265,11 +274,12 @@ namespace VikingAI.Navigation
                     // Obstacles are skipped so they stay at 0.
                     if (c.TrueClearanceRadius <= 0f) continue;
 
-                    // The forward pass reads only cells it has already visited: left, below and
-                    // below-left.
+                    // The forward pass reads only cells it has already visited: left, below,
+                    // below-left and below-right.
                     CheckNeighborStep(ref c, cells[NavSector.GetIndex(lx - 1, lz)], step);
                     CheckNeighborStep(ref c, cells[NavSector.GetIndex(lx, lz - 1)], step);
                     CheckNeighborStep(ref c, cells[NavSector.GetIndex(lx - 1, lz - 1)], diag);
+                    CheckNeighborStep(ref c, cells[NavSector.GetIndex(lx + 1, lz - 1)], diag);
                 }
             }
 
@@ -282,11 +292,12 @@ namespace VikingAI.Navigation
                     ref NavCell c = ref cells[idx];
                     if (c.TrueClearanceRadius <= 0f) continue;
 
-                    // The backward pass mirrors the forward pass with right, above and
-                    // above-right, spreading distances the other way.
+                    // The backward pass mirrors the forward pass with right, above, above-right
+                    // and above-left, spreading distances the other way.
                     CheckNeighborStep(ref c, cells[NavSector.GetIndex(lx + 1, lz)], step);
                     CheckNeighborStep(ref c, cells[NavSector.GetIndex(lx, lz + 1)], step);
                     CheckNeighborStep(ref c, cells[NavSector.GetIndex(lx + 1, lz + 1)], diag);
+                    CheckNeighborStep(ref c, cells[NavSector.GetIndex(lx - 1, lz + 1)], diag);
                 }
             }
         }

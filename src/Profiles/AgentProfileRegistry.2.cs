@@ -171,8 +171,8 @@ namespace VikingAI.Profiles
             {
                 profile.UsePackAttackTokens = ModConfig.VanillaEnemiesUsePackTokens.Value;
                 profile.StrafeInCombat = character is Humanoid && ModConfig.VanillaHumanoidsStrafeInCombat.Value;
-                // MaxDropDownHeight is not refreshed here and keeps the value it was built with.
                 profile.MaxJumpUpHeight = ModConfig.VanillaEnemiesJumpLedges.Value ? 1.4f : 0f;
+                profile.MaxDropDownHeight = ModConfig.VanillaEnemiesJumpLedges.Value ? 2.5f : 0f;
                 profile.AllowSiegeBreachPathing = ModConfig.VanillaEnemiesBreachWeakWalls.Value;
                 profile.UseSensoryEngine = ModConfig.VanillaEnemiesUseSensoryEngine.Value;
             }

@@ -72,6 +72,8 @@ namespace VikingAI.Tests
             wall.Damage(new HitData { m_damage = { m_blunt = 100f } });
             ExampleWorld.PlacePiece<WearNTear>("wood_bridge_deck", At(8f, -8f, 4f), new Vector3(4f, 0.3f, 4f));
             WorldGenerator.HeightAreas.Add((new Rect(10f, 8f, 4f, 4f), 25f));
+            ExampleWorld.PlacePiece<WearNTear>("wood_floor", At(12.5f, -11.5f, 1.7f), new Vector3(1f, 0.3f, 1f));
+            ExampleWorld.PlacePiece<WearNTear>("wood_beam", At(12.5f, -11.5f, 3f), new Vector3(1f, 0.2f, 1f));
 
             Assert.Equal(NavSurfaceFlags.Walkable, Cell(0, -12).Flags);
             Assert.True(Cell(3, 3).IsDoorway);
@@ -87,6 +89,10 @@ namespace VikingAI.Tests
             Assert.Equal(TestHost.Ground + 4.3f, Cell(8, -8, 1).FloorY, 3);
             Assert.Equal(4.3f, Cell(8, -8).CeilingClearance, 3);
             Assert.False(NavGraphManager.TryGetCell(0, -12, 1, out _));
+            // A beam 1.2 m over a 2 m platform, hit first from above, is no ceiling over the platform.
+            Assert.Equal(TestHost.Ground + 2f, Cell(12, -12).FloorY, 3);
+            Assert.Equal(20f, Cell(12, -12).CeilingClearance);
+            Assert.False(NavGraphManager.TryGetCell(12, -12, 1, out _));
 
             NavCell water = Cell(11, 9);
             Assert.True(water.IsWater);
