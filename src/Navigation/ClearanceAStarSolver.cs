@@ -21,7 +21,7 @@ namespace VikingAI.Navigation
         private static readonly Dictionary<NodeKey, float> _gScore = new Dictionary<NodeKey, float>(512);
         private static readonly Dictionary<NodeKey, NodeKey> _cameFrom = new Dictionary<NodeKey, NodeKey>(512);
         private static readonly HashSet<NodeKey> _closed = new HashSet<NodeKey>();
-        private static readonly List<(NodeKey Key, float F)> _openHeap = new List<(NodeKey, float)>(256);
+        private static readonly List<(NodeKey Key, float F)> _openList = new List<(NodeKey, float)>(256);
 
         private struct NodeKey : System.IEquatable<NodeKey>
         {
@@ -72,10 +72,10 @@ namespace VikingAI.Navigation
             _gScore.Clear();
             _cameFrom.Clear();
             _closed.Clear();
-            _openHeap.Clear();
+            _openList.Clear();
 
             _gScore[startKey] = 0f;
-            _openHeap.Add((startKey, Heuristic(startKey, goalKey)));
+            _openList.Add((startKey, Heuristic(startKey, goalKey)));
 
             NodeKey bestReachable = startKey;
             float bestReachableH = Heuristic(startKey, goalKey);
@@ -83,26 +83,26 @@ namespace VikingAI.Navigation
 
             // The iteration cap bounds work per call; when it is hit, the closest-node fallback
             // below applies.
-            while (_openHeap.Count > 0 && iterations++ < maxIterations)
+            while (_openList.Count > 0 && iterations++ < maxIterations)
             {
                 // Find minimal F-score node in open list
                 int bestIdx = 0;
                 // A linear scan finds the minimum, so each pop costs O(n); the removed slot is
                 // filled with the last entry.
-                float bestF = _openHeap[0].F;
-                for (int i = 1; i < _openHeap.Count; i++)
+                float bestF = _openList[0].F;
+                for (int i = 1; i < _openList.Count; i++)
                 {
-                    if (_openHeap[i].F < bestF)
+                    if (_openList[i].F < bestF)
                     {
-                        bestF = _openHeap[i].F;
+                        bestF = _openList[i].F;
                         bestIdx = i;
                     }
                 }
 
-                NodeKey current = _openHeap[bestIdx].Key;
-                int last = _openHeap.Count - 1;
-                _openHeap[bestIdx] = _openHeap[last];
-                _openHeap.RemoveAt(last);
+                NodeKey current = _openList[bestIdx].Key;
+                int last = _openList.Count - 1;
+                _openList[bestIdx] = _openList[last];
+                _openList.RemoveAt(last);
 
                 if (current.Equals(goalKey))
                 {
@@ -141,19 +141,19 @@ namespace VikingAI.Navigation
                         // A diagonal step costs 1.4142 times the multiplier of the cheapest rule
                         // that accepts it.
                         float tentativeG = gCurrent + (stepLen * passageCost);
-                        float currentG = _gScore.TryGetValue(neighborKey, out float val) ? val : float.MaxValue;
+                        float neighborG = _gScore.TryGetValue(neighborKey, out float storedG) ? storedG : float.MaxValue;
 
-                        if (tentativeG < currentG)
+                        if (tentativeG < neighborG)
                         {
                             _gScore[neighborKey] = tentativeG;
                             _cameFrom[neighborKey] = current;
                             float fScore = tentativeG + Heuristic(neighborKey, goalKey);
-                            _openHeap.Add((neighborKey, fScore));
+                            _openList.Add((neighborKey, fScore));
 
-                            float currentH = Heuristic(neighborKey, goalKey);
-                            if (currentH < bestReachableH)
+                            float neighborH = Heuristic(neighborKey, goalKey);
+                            if (neighborH < bestReachableH)
                             {
-                                bestReachableH = currentH;
+                                bestReachableH = neighborH;
                                 bestReachable = neighborKey;
                             }
                         }
