@@ -209,23 +209,23 @@ namespace VikingAI.Navigation
             // Shifting by 16 m centers sector 0 on the origin, matching NavSector's origin at
             // (coord - 0.5) × 32. For example, x = 15.9 maps to sector 0 and x = 16 maps to sector
             // 1.
-            int gx = Mathf.FloorToInt((worldPos.x + 16f) / 32f);
-            int gz = Mathf.FloorToInt((worldPos.z + 16f) / 32f);
-            return new Vector2Int(gx, gz);
+            int secX = Mathf.FloorToInt((worldPos.x + 16f) / 32f);
+            int secZ = Mathf.FloorToInt((worldPos.z + 16f) / 32f);
+            return new Vector2Int(secX, secZ);
         }
 
         private static void GlobalCellToSectorAndLocal(int gx, int gz, out Vector2Int secCoord, out int lx, out int lz)
         {
             // The 16-cell shift matches the 16 m shift in WorldToSectorCoord while CellSize is 1,
-            // so cell -16 is local 0 of sector 0. For example, gx = -17 gives wx = -1, which is
+            // so cell -16 is local 0 of sector 0. For example, gx = -17 gives offsetX = -1, which is
             // sector -1, local 31.
-            int wx = gx + 16;
-            int wz = gz + 16;
-            int cx = FloorDiv(wx, NavSector.Resolution);
-            int cz = FloorDiv(wz, NavSector.Resolution);
-            secCoord = new Vector2Int(cx, cz);
-            lx = wx - (cx * NavSector.Resolution);
-            lz = wz - (cz * NavSector.Resolution);
+            int offsetX = gx + 16;
+            int offsetZ = gz + 16;
+            int secX = FloorDiv(offsetX, NavSector.Resolution);
+            int secZ = FloorDiv(offsetZ, NavSector.Resolution);
+            secCoord = new Vector2Int(secX, secZ);
+            lx = offsetX - (secX * NavSector.Resolution);
+            lz = offsetZ - (secZ * NavSector.Resolution);
         }
 
         private static int FloorDiv(int a, int b)
