@@ -198,12 +198,12 @@ namespace VikingAI.Navigation
 
                     // With no overhead hit, ceiling0 is MinValue, so the open default of 20 m
                     // applies.
-                    float clearC0 = (ceiling0 > floor0) ? (ceiling0 - floor0) : 20.0f;
+                    float clearance0 = (ceiling0 > floor0) ? (ceiling0 - floor0) : 20.0f;
 
                     sector.Layer0[idx] = new NavCell
                     {
                         FloorY = floor0,
-                        CeilingClearance = clearC0,
+                        CeilingClearance = clearance0,
                         TrueClearanceRadius = 4.0f, // recomputed in Pass 2
                         StructuralHp = hp,
                         Flags = flags
@@ -315,8 +315,7 @@ namespace VikingAI.Navigation
             }
 
             // Otherwise the distance propagates through the neighbor's radius.
-            float val = neighbor.TrueClearanceRadius + dist;
-            current.TrueClearanceRadius = Mathf.Min(current.TrueClearanceRadius, val);
+            current.TrueClearanceRadius = Mathf.Min(current.TrueClearanceRadius, neighbor.TrueClearanceRadius + dist);
         }
 
         /// <summary>
