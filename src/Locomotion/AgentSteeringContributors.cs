@@ -52,11 +52,11 @@ namespace VikingAI.Locomotion
             if (!ModConfig.EnableCrowdSeparation.Value) return;
 
             float radius = Mathf.Max(0.45f, agent.GetRadius());
-            float lookAhead = radius * 3.2f;
+            float separationRadius = radius * 3.2f;
             Vector3 pos = agent.transform.position;
 
             _neighbors.Clear();
-            SpatialCharacterGrid.QueryRadius(pos, lookAhead, _neighbors, agent);
+            SpatialCharacterGrid.QueryRadius(pos, separationRadius, _neighbors, agent);
 
             for (int i = 0; i < _neighbors.Count; i++)
             {
@@ -64,9 +64,9 @@ namespace VikingAI.Locomotion
                 // Players are skipped, so agents do not steer away from them.
                 if (other == null || other is Player) continue;
 
-                Vector3 dodgeVec = other.transform.position - pos;
-                dodgeVec.y = 0f;
-                float dist = dodgeVec.magnitude;
+                Vector3 toNeighbor = other.transform.position - pos;
+                toNeighbor.y = 0f;
+                float dist = toNeighbor.magnitude;
 
                 // Radii are floored at 0.45 and given a 0.35 m margin. Two default agents
                 // therefore repel within 1.25 m, with strength rising linearly up to 0.85 at
@@ -75,7 +75,7 @@ namespace VikingAI.Locomotion
                 if (dist > 0.01f && dist < combinedRadius)
                 {
                     float strength = Mathf.Clamp01(1f - (dist / combinedRadius)) * 0.85f;
-                    map.AddDirectionalDanger(dodgeVec / dist, strength, 0.25f);
+                    map.AddDirectionalDanger(toNeighbor / dist, strength, 0.25f);
                 }
             }
         }

@@ -74,11 +74,11 @@ namespace VikingAI.Locomotion
                 Character neighbor = _neighbors[i];
                 if (neighbor == null || neighbor is Player) continue;
 
-                // Despite its name, this vector points toward the neighbour, so the danger
+                // This vector points toward the neighbour, so the danger
                 // discourages moving that way.
-                Vector3 away = neighbor.transform.position - pos;
-                away.y = 0f;
-                float dist = away.magnitude;
+                Vector3 toNeighbor = neighbor.transform.position - pos;
+                toNeighbor.y = 0f;
+                float dist = toNeighbor.magnitude;
                 float minDist = radius + Mathf.Max(0.45f, neighbor.GetRadius()) + 0.35f;
 
                 // Agents less than 0.01 m apart add nothing, which avoids a division by zero.
@@ -88,7 +88,7 @@ namespace VikingAI.Locomotion
                     // with both radii 0.5, minDist is 1.35, and at 0.675 m the scale is 0.5 × 0.85
                     // = 0.425.
                     float scale = Mathf.Clamp01(1f - (dist / minDist)) * 0.85f;
-                    map.AddDirectionalDanger(away / dist, scale, 0.25f);
+                    map.AddDirectionalDanger(toNeighbor / dist, scale, 0.25f);
                 }
             }
         }
@@ -185,16 +185,16 @@ namespace VikingAI.Locomotion
                 Fireplace fire = _nearbyFireplaces[i];
                 if (fire == null || !fire.IsBurning()) continue;
 
-                Vector3 away = fire.transform.position - pos;
-                away.y = 0f;
-                float distSqr = away.sqrMagnitude;
+                Vector3 toFire = fire.transform.position - pos;
+                toFire.y = 0f;
+                float distSqr = toFire.sqrMagnitude;
                 // The 3.5 m query is coarse; 9 is the square of the real 3 m cutoff, and
                 // near-coincident fires are skipped to avoid dividing by zero.
                 if (distSqr < 9f && distSqr > 0.01f)
                 {
                     float dist = Mathf.Sqrt(distSqr);
                     float scale = Mathf.Clamp01(1f - (dist / 3.0f)) * 0.95f;
-                    map.AddDirectionalDanger(away / dist, scale, 0.20f);
+                    map.AddDirectionalDanger(toFire / dist, scale, 0.20f);
                 }
             }
         }
@@ -320,11 +320,11 @@ namespace VikingAI.Locomotion
 
             for (int i = 0; i < _formationPeers.Count; i++)
             {
-                Character ch = _formationPeers[i];
-                if (ch == null || ch == follower) continue;
-                if (ch.GetBaseAI() is MonsterAI peerAi && peerAi.GetFollowTarget() == leaderObj)
+                Character peer = _formationPeers[i];
+                if (peer == null || peer == follower) continue;
+                if (peer.GetBaseAI() is MonsterAI peerAi && peerAi.GetFollowTarget() == leaderObj)
                 {
-                    if (ch.GetInstanceID() < followerInstanceId)
+                    if (peer.GetInstanceID() < followerInstanceId)
                         peerIndex++;
                 }
             }
