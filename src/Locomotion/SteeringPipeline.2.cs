@@ -63,7 +63,7 @@ namespace VikingAI.Locomotion
             if (NavDebugOverlay.IsModeActive(DebugDrawMode.Steering))
             {
                 Vector3 origin = agent.transform.position + Vector3.up * 1.1f;
-                for (int d = 0; d < 16; d++)
+                for (int d = 0; d < ContextSteeringMap.RayCount; d++)
                 {
                     Vector3 dir = ContextSteeringMap.Directions[d];
                     float interest = _sharedMap.Interest[d];

@@ -277,7 +277,7 @@ namespace VikingAI.Locomotion
             if (NavDebugOverlay.IsModeActive(DebugDrawMode.Steering))
             {
                 Vector3 agentPos = agent.transform.position + Vector3.up * 1.1f;
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < ContextSteeringMap.RayCount; i++)
                 {
                     Vector3 dir = ContextSteeringMap.Directions[i];
                     float interest = _sharedMap.Interest[i];
