@@ -221,8 +221,7 @@ namespace VikingAI.Locomotion
             float dist = toPlayer.magnitude;
             if (dist < 0.05f || dist > 2.6f) return;
 
-            float weight = 0.9f;
-            map.AddDirectionalDanger(toPlayer / dist, weight, 0.25f);
+            map.AddDirectionalDanger(toPlayer / dist, 0.9f, 0.25f);
         }
     }
 
