@@ -115,11 +115,11 @@ namespace VikingAI.Locomotion
 
             for (int i = 0; i < RayCount; i++)
             {
-                float v = Mathf.Max(0f, Interest[i] - Danger[i]);
-                adapted[i] = v;
-                if (v > bestAdapted)
+                float score = Mathf.Max(0f, Interest[i] - Danger[i]);
+                adapted[i] = score;
+                if (score > bestAdapted)
                 {
-                    bestAdapted = v;
+                    bestAdapted = score;
                     bestIdx = i;
                 }
             }
@@ -129,24 +129,24 @@ namespace VikingAI.Locomotion
                 // Entire 16-way cone is blocked. Find the least-dangerous direction.
                 int leastIdx = -1;
                 float minD = float.MaxValue;
-                float bestInterestUnderDanger = -1f;
+                float bestAlignment = -1f;
 
                 for (int i = 0; i < RayCount; i++)
                 {
-                    float d = Danger[i];
+                    float danger = Danger[i];
                     // Only consider directions whose total danger is manageable
-                    if (d < 0.4f)
+                    if (danger < 0.4f)
                     {
                         // Among rays with danger under 0.4, the one best aligned with fallbackDir
                         // wins.
-                        float val = Vector3.Dot(Directions[i], fallbackDir);
-                        if (val > bestInterestUnderDanger)
+                        float alignment = Vector3.Dot(Directions[i], fallbackDir);
+                        if (alignment > bestAlignment)
                         {
-                            bestInterestUnderDanger = val;
+                            bestAlignment = alignment;
                             leastIdx = i;
                         }
                     }
-                    if (d < minD) minD = d;
+                    if (danger < minD) minD = danger;
                 }
 
                 if (leastIdx >= 0)
