@@ -232,10 +232,10 @@ namespace VikingAI.Locomotion
                 // Wait until agent exits door radius or 4.0s safety timeout
                 if (pending.Opener != null && !pending.Opener.IsDead())
                 {
-                    float dist = (pending.Opener.transform.position - pending.Door.transform.position).sqrMagnitude;
+                    float distSqr = (pending.Opener.transform.position - pending.Door.transform.position).sqrMagnitude;
                     // An opener still within 2.2 m delays the close, but for at most 4 seconds
                     // past the configured delay. A dead or missing opener does not delay it.
-                    if (dist < 4.84f && elapsed < configDelay + 4.0f)
+                    if (distSqr < 4.84f && elapsed < configDelay + 4.0f)
                         continue; // Agent is still in the doorway
                 }
 
