@@ -134,10 +134,10 @@ namespace VikingAI.Patches
                             tracker.UnstickDuration = 1.4f;
                             tracker.StuckDuration = 0f;
 
-                            List<UnityEngine.Vector3> p = _aiPath(__instance);
+                            List<UnityEngine.Vector3> path = _aiPath(__instance);
                             // Drops the old waypoints along with the stuck state. Until a new path
                             // exists, the MoveTo postfix sees an empty list and skips ledge jumps.
-                            p?.Clear();
+                            path?.Clear();
 
                             if (self.IsOnGround()) self.Jump(false);
 
@@ -170,9 +170,9 @@ namespace VikingAI.Patches
             // 0.2 and 12 m away horizontally, while still moving along finalDir.
             if (lookOverride == null && profile.StrafeInCombat)
             {
-                if (__instance is MonsterAI m)
+                if (__instance is MonsterAI monsterAi)
                 {
-                    Character target = m.GetTargetCreature();
+                    Character target = monsterAi.GetTargetCreature();
                     if (target != null)
                     {
                         UnityEngine.Vector3 diff = target.transform.position - self.transform.position;
