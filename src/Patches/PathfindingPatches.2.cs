@@ -123,10 +123,10 @@ namespace VikingAI.Patches
         {
             if (!ModConfig.ModEnabled.Value || !ModConfig.EnableUnifiedNavGraph.Value) return;
 
-            NavMeshPath m_path = _pfPath(__instance);
+            NavMeshPath nativeNavPath = _pfPath(__instance);
             // A null native path counts as success whenever the vanilla result was true. The
             // fallback graph runs only on failure or a partial path.
-            bool nativeOk = __result && (m_path == null || m_path.status == NavMeshPathStatus.PathComplete);
+            bool nativeOk = __result && (nativeNavPath == null || nativeNavPath.status == NavMeshPathStatus.PathComplete);
             if (nativeOk) return;
 
             if (NavGraphManager.TrySolvePath(from, to, agentType, path))
