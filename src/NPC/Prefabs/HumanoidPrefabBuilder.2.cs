@@ -319,7 +319,7 @@ namespace VikingAI.NPC.Prefabs
             {
                 // The seed mixes both ZDOID parts; e.g. ID 5 and UserID 3 give 5 ^ 3 = 6, so every
                 // client derives the same look for the same object.
-                int seed = (int)((long)zdo.m_uid.ID ^ (long)zdo.m_uid.UserID);
+                int seed = (int)(zdo.m_uid.ID ^ zdo.m_uid.UserID);
                 ApplyDeterministicAppearanceToZdo(zdo, seed);
             }
 

@@ -283,7 +283,7 @@ namespace VikingAI.NPC.Prefabs
                 // A zero hair hash marks an appearance that has not been set. The seed is the
                 // uid's ID XOR UserID truncated to int, so it is the same on every peer; only the
                 // owner writes it, and other peers show the stored look once it syncs.
-                int seed = (int)((long)zdo.m_uid.ID ^ zdo.m_uid.UserID);
+                int seed = (int)(zdo.m_uid.ID ^ zdo.m_uid.UserID);
                 ApplyDeterministicAppearanceToZdo(zdo, seed);
             }
 
