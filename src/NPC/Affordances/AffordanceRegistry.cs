@@ -187,8 +187,7 @@ public static class AffordanceRegistry
             }
 
             Vector3 pos = targetComp.transform.position + Vector3.up * 1.25f;
-            string label = $"[Reserved: {res.Holder.m_name}]";
-            Telemetry.NavDebugOverlay.AddLabel(pos, label, Color.magenta);
+            Telemetry.NavDebugOverlay.AddLabel(pos, $"[Reserved: {res.Holder.m_name}]", Color.magenta);
             Telemetry.NavDebugOverlay.AddLine(res.Holder.GetCenterPoint(), pos, Color.magenta);
         }
     }
