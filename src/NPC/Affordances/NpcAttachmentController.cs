@@ -224,8 +224,7 @@ public sealed class NpcAttachmentController : MonoBehaviour
         // attachments.
         if (_nview != null && _nview.IsValid())
         {
-            var zdo = _nview.GetZDO();
-            zdo?.Set(ZDOVars.s_inBed, true);
+            _nview.GetZDO()?.Set(ZDOVars.s_inBed, true);
         }
     }
 
@@ -258,8 +257,7 @@ public sealed class NpcAttachmentController : MonoBehaviour
 
         if (_isBed && _nview != null && _nview.IsValid())
         {
-            var zdo = _nview.GetZDO();
-            zdo?.Set(ZDOVars.s_inBed, false);
+            _nview.GetZDO()?.Set(ZDOVars.s_inBed, false);
         }
 
         // Re-show hand items
@@ -335,8 +333,7 @@ public sealed class NpcAttachmentController : MonoBehaviour
     public static void Detach(Character character)
     {
         if (character == null) return;
-        var ctrl = character.GetComponent<NpcAttachmentController>();
-        ctrl?.Detach();
+        character.GetComponent<NpcAttachmentController>()?.Detach();
     }
 
     private void OnDestroy()
