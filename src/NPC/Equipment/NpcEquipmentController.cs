@@ -70,8 +70,7 @@ public static class NpcEquipmentController
         // is logged and reported as false, so the Start postfix carries on.
         try
         {
-            ZPackage pkg = new ZPackage(data);
-            inv.Load(pkg);
+            inv.Load(new ZPackage(data));
             EquipBestAvailableGear(npc);
             return true;
         }
