@@ -137,18 +137,18 @@ public sealed class PatrolVirtualTask : IVirtualAgentTask
             if (ZDOMan.instance == null) return 0;
             
             int count = 0;
-            foreach (var obj in _zdoObjectsById(ZDOMan.instance).Values)
+            foreach (var zdo in _zdoObjectsById(ZDOMan.instance).Values)
             {
-                if (obj != null && obj.GetInt(AgentProfileRegistry.ZdoKeyRoleFlags, 0) != 0)
+                if (zdo != null && zdo.GetInt(AgentProfileRegistry.ZdoKeyRoleFlags, 0) != 0)
                 {
-                    _trackedNpcZdos.Add(obj);
+                    _trackedNpcZdos.Add(zdo);
                     count++;
                     
                     // A failing handler is logged so that it does not stop restoration of the
                     // remaining agents.
                     try
                     {
-                        OnAgentRestored?.Invoke(obj);
+                        OnAgentRestored?.Invoke(zdo);
                     }
                     catch (Exception ex)
                     {
