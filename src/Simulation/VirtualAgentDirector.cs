@@ -110,7 +110,7 @@ public sealed class PatrolVirtualTask : IVirtualAgentTask
             {
                 // The seed mixes the ZDO id with the tick count, so appearance varies between
                 // spawns even at the same id.
-                int seed = unchecked((int)((long)(ulong)zdo.m_uid.ID ^ (long)zdo.m_uid.UserID) ^ Environment.TickCount);
+                int seed = unchecked((int)(zdo.m_uid.ID ^ zdo.m_uid.UserID) ^ Environment.TickCount);
                 VikingAI.NPC.Prefabs.HumanoidPrefabBuilder.ApplyDeterministicAppearanceToZdo(zdo, seed);
             }
             
