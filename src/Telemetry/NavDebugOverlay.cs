@@ -138,7 +138,7 @@ namespace VikingAI.Telemetry
                 if (screenPos.z <= 0) continue;
 
                 // WorldToScreenPoint puts y at the bottom, while GUI rects use a top-left origin.
-                float flippedY = (float)Screen.height - screenPos.y;
+                float flippedY = Screen.height - screenPos.y;
                 GUI.color = Color.black;
                 // A black copy offset by one pixel serves as a drop shadow for readability.
                 GUI.Label(new Rect(screenPos.x + 1, flippedY + 1, 260, 44), label.Text);
