@@ -118,8 +118,7 @@ namespace VikingAI.Tactics
             {
                 var col = _overlapBuffer[f];
                 if (col == null) continue;
-                string name = col.gameObject.name;
-                if (IsFoliageColliderName(name))
+                if (IsFoliageColliderName(col.gameObject.name))
                 {
                     // Any one foliage hit gives a fixed value; density does not add up, only
                     // crouching raises it.
