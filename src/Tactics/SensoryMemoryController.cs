@@ -193,8 +193,7 @@ namespace VikingAI.Tactics;
 
             ApplyStimulus(ai, observer, profile, target, target.transform.position, gainRate);
 
-            var track = GetOrCreateTrack(ai);
-            return track.Stage >= DetectionStage.Engaged;
+            return GetOrCreateTrack(ai).Stage >= DetectionStage.Engaged;
         }
 
         /// <summary>
