@@ -157,8 +157,8 @@ namespace VikingAI.Tactics;
             float maxRangeLimit = Mathf.Max(1f, effectiveRange);
             // The 1.15 offset gives a gain of about 15 percent even at the edge of the effective
             // range. For example, a ratio of 0.5 gives 0.65.
-            float normalizedDist = Mathf.Clamp01(1.15f - (dist / maxRangeLimit));
-            float gainRate = ModConfig.AlertGainRate.Value * normalizedDist * 0.25f;
+            float closeness = Mathf.Clamp01(1.15f - (dist / maxRangeLimit));
+            float gainRate = ModConfig.AlertGainRate.Value * closeness * 0.25f;
             // Within 4 metres, detection builds 2.5 times faster.
             if (dist < 4f) gainRate *= 2.5f;
 
