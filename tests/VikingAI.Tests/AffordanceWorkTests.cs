@@ -162,14 +162,8 @@ namespace VikingAI.Tests
             WearNTear[] walls = spots.Select(p => ExampleWorld.PlacePiece<WearNTear>("wood_wall", p, new Vector3(2f, 2f, 0.2f))).ToArray();
             Humanoid[] villagers = spots.Select(p => NpcWorld.Villager(p + new Vector3(3f, 0f, 3f), NpcRoleFlags.Builder, "VAI_Builder")).ToArray();
             MonsterAI alerted = villagers[0].GetComponent<MonsterAI>(), fighter = villagers[1].GetComponent<MonsterAI>(), strayed = villagers[2].GetComponent<MonsterAI>();
-            var boar = new GameObject("Boar") { layer = LayerMask.NameToLayer("character") };
-            boar.transform.position = spots[1] + new Vector3(4f, 0f, 6f);
-            boar.AddComponent<ZNetView>();
-            var boarChar = boar.AddComponent<Character>();
-            boarChar.m_faction = Character.Faction.ForestMonsters;
-            boarChar.m_health = 10000f;
-            var post = new GameObject("post");
-            post.transform.position = new Vector3(-36f, G, 45f);
+            var boarChar = TestHost.SpawnCreature<Character>("Boar", spots[1] + new Vector3(4f, 0f, 6f), health: 10000f, withAI: false);
+            GameObject post = Walkers.Marker(new Vector3(-36f, G, 45f));
 
             alerted.SetAlerted(true);
             fighter.SetTarget(boarChar);
@@ -185,7 +179,7 @@ namespace VikingAI.Tests
             Assert.All(walls, w => Assert.False(AffordanceRegistry.IsReservedByOther(w, null)));
 
             alerted.SetAlerted(false);
-            ZNetScene.instance.Destroy(boar);
+            ZNetScene.instance.Destroy(boarChar.gameObject);
             fighter.SetAlerted(false);
             strayed.SetFollowTarget(null);
             TestHost.Frames(1500);

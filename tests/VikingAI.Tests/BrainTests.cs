@@ -5,6 +5,7 @@ using VikingAI.Profiles;
 using VikingAI.Tactics;
 using Xunit;
 using static VikingAI.Tests.SensesTests;
+using static VikingAI.Tests.TestHost;
 
 namespace VikingAI.Tests
 {
@@ -135,12 +136,8 @@ namespace VikingAI.Tests
             Player player = host.Player;
             // The mod's nav grid reads a solid box as a deck it can reach; without it the game's path fails.
             ModConfig.EnableHierarchicalNavGraph.Value = false;
-            var platform = new GameObject("platform") { layer = LayerMask.NameToLayer("piece") };
-            platform.transform.position = At(0f, 0f);
-            var box = platform.AddComponent<BoxCollider>();
-            box.size = new Vector3(8f, 3f, 8f);
-            box.center = new Vector3(0f, 1.5f, 0f);
-            player.transform.position = At(0f, 0f, TestHost.Ground + 3f);
+            Walkers.Box(At(0f, 0f), new Vector3(8f, 3f, 8f));
+            player.transform.position = At(0f, 0f, 3f);
 
             Humanoid melee = Spawn(At(10f, 0f), yaw: 270f), archer = Spawn(At(-10f, 0f), yaw: 90f);
             var bow = new ItemDrop.ItemData();
@@ -181,9 +178,7 @@ namespace VikingAI.Tests
             Player player = host.Player;
             // A greyling walking toward a marker, with the player walking softly behind it.
             Humanoid greyling = Spawn(At(0f, 4f), yaw: 90f);
-            var marker = new GameObject("marker");
-            marker.transform.position = At(9f, 4f);
-            AI(greyling).SetFollowTarget(marker);
+            AI(greyling).SetFollowTarget(Walkers.Marker(At(9f, 4f)));
             player.SetWalk(true);
             player.SetMoveDir(Vector3.right);
             SensoryTrack track = Track(greyling);

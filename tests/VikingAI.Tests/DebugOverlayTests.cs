@@ -2,13 +2,13 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static VikingAI.Tests.TestHost;
 
 namespace VikingAI.Tests
 {
     // Job 3: the debug overlay's grid and flow drawings, and off.
     public class DebugOverlayTests
     {
-        private static Vector3 At(float x, float z) => new Vector3(x, TestHost.Ground, z);
 
         // The colour of the grid line standing on the cell whose centre is (x, z).
         private static Color CellColour(float x, float z) => GL.Lines.Single(l => l.a.x == x && l.a.z == z).color;

@@ -3,13 +3,13 @@ using VikingAI.Configuration;
 using VikingAI.Locomotion;
 using VikingAI.Profiles;
 using Xunit;
+using static VikingAI.Tests.TestHost;
 
 namespace VikingAI.Tests
 {
     // Job 10: agents open the doors on their way, and close them behind them.
     public class DoorTests
     {
-        private static Vector3 At(float x, float z) => new Vector3(x, TestHost.Ground, z);
 
         // A wall along z = 5 with a closed door (facing +z) in the gap at x = 10.
         private static Door DoorInWall()

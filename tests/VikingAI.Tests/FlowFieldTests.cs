@@ -1,13 +1,13 @@
 using UnityEngine;
 using VikingAI.FlowField;
 using Xunit;
+using static VikingAI.Tests.TestHost;
 
 namespace VikingAI.Tests
 {
     // Job 8: the tactical flow field round a target (the local player, standing in cell x 0..2, z 0..2).
     public class FlowFieldTests
     {
-        private static Vector3 At(float x, float z) => new Vector3(x, TestHost.Ground, z);
         private static readonly Vector3 TargetCell = At(1f, 1f);
         // Sample points at the middle of flow cells round the target (rows z = 9 and z = -9 and two on the grid's edges).
         private static readonly Vector3[] Points = { At(-3f, 9f), At(3f, 9f), At(-3f, -9f), At(3f, -9f), At(-9f, 1f), At(11f, 1f), At(-31f, -15f), At(-31f, -31f) };

@@ -5,6 +5,7 @@ using VikingAI.Configuration;
 using VikingAI.Patches;
 using VikingAI.Profiles;
 using Xunit;
+using static VikingAI.Tests.TestHost;
 
 namespace VikingAI.Tests
 {
@@ -53,7 +54,6 @@ namespace VikingAI.Tests
     // Jobs 11 to 15: stuck recovery, walking indoors, ledge jumps, formation following, strafing.
     public class LocomotionTests
     {
-        private static Vector3 At(float x, float z, float up = 0f) => new Vector3(x, TestHost.Ground + up, z);
         private static readonly AccessTools.FieldRef<BaseAI, List<Vector3>> AiPath = AccessTools.FieldRefAccess<BaseAI, List<Vector3>>("m_path");
 
         // A walker heading up the z axis from x = 10 into a knee-high wall (the game's path passes over it), with a

@@ -7,13 +7,13 @@ using VikingAI.Navigation;
 using VikingAI.Profiles;
 using Xunit;
 using Object = UnityEngine.Object;
+using static VikingAI.Tests.TestHost;
 
 namespace VikingAI.Tests
 {
     // Jobs 5 to 7: the nav grid, the path fallback and the navmesh tuning.
     public class NavigationTests
     {
-        private static Vector3 At(float x, float z, float up = 0f) => new Vector3(x, TestHost.Ground + up, z);
 
         private static NavCell Cell(int gx, int gz, int layer = 0)
         {

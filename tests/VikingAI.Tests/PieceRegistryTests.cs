@@ -4,6 +4,7 @@ using UnityEngine;
 using VikingAI.Core;
 using Xunit;
 using Object = UnityEngine.Object;
+using static VikingAI.Tests.TestHost;
 
 namespace VikingAI.Tests
 {
@@ -11,7 +12,6 @@ namespace VikingAI.Tests
     public class PieceRegistryTests
     {
         private static readonly Vector3 Box = new Vector3(1f, 1f, 1f);
-        private static Vector3 At(float x, float z) => new Vector3(x, TestHost.Ground, z);
 
         // A piece built by hand (on a given layer, under a given parent), activated and placed.
         private static GameObject Build(string name, string layer, Transform parent, params Type[] components)
@@ -56,10 +56,7 @@ namespace VikingAI.Tests
             Build("wood_door", "ghost", null, typeof(Door));
             Build("piece_chest", "ghost", null, typeof(Container));
             Build("incinerator", "piece", null, typeof(Container), typeof(Incinerator));
-            var lox = new GameObject("Lox") { layer = LayerMask.NameToLayer("character") };
-            lox.AddComponent<ZNetView>();
-            lox.AddComponent<Character>();
-            Build("saddle_bags", "piece", lox.transform, typeof(Container));
+            Build("saddle_bags", "piece", SpawnCreature<Character>("Lox", At(0f, 0f), withAI: false).transform, typeof(Container));
 
             // The empty container set refills from all pieces, and finds none of them either.
             Assert.Empty(PieceRegistry.Containers);

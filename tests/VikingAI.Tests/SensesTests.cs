@@ -3,6 +3,7 @@ using UnityEngine;
 using VikingAI.Profiles;
 using VikingAI.Tactics;
 using Xunit;
+using static VikingAI.Tests.TestHost;
 
 namespace VikingAI.Tests
 {
@@ -13,7 +14,6 @@ namespace VikingAI.Tests
         internal static Humanoid Spawn(Vector3 pos, float yaw = 180f, Character.Faction faction = Character.Faction.ForestMonsters, bool withAI = true, string name = "Greyling") =>
             TestHost.SpawnCreature<Humanoid>(name, pos, faction, 200f, withAI, yaw);
 
-        internal static Vector3 At(float x, float z, float y = float.NaN) => new Vector3(x, float.IsNaN(y) ? TestHost.Ground : y, z);
         internal static MonsterAI AI(Character c) => (MonsterAI)c.GetBaseAI();
         internal static SensoryTrack Track(Character c) => SensoryMemoryController.GetOrCreateTrack(c.GetBaseAI());
 
@@ -69,11 +69,7 @@ namespace VikingAI.Tests
             Assert.False(Detects(At(0f, 10f), yaw: 0f));
             Assert.False(Detects(At(0f, 42f)));
 
-            var wall = new GameObject("wall") { layer = LayerMask.NameToLayer("piece") };
-            wall.transform.position = At(0f, 5f);
-            var box = wall.AddComponent<BoxCollider>();
-            box.size = new Vector3(4f, 4f, 0.3f);
-            box.center = new Vector3(0f, 2f, 0f);
+            GameObject wall = Walkers.Box(At(0f, 5f), new Vector3(4f, 4f, 0.3f));
             Assert.False(Detects(At(0f, 10f)));
             Object.Destroy(wall);
 
@@ -98,13 +94,13 @@ namespace VikingAI.Tests
             sun.transform.rotation = Quaternion.Euler(80f, 0f, 0f);
             RenderSettings.sun = sun;
             var roof = new GameObject("roof") { layer = LayerMask.NameToLayer("piece") };
-            roof.transform.position = At(0f, 0f, TestHost.Ground + 3f);
+            roof.transform.position = At(0f, 0f, 3f);
             roof.AddComponent<BoxCollider>().size = new Vector3(3f, 0.2f, 3f);
             Assert.False(Detects(At(0f, 32f)));
             Object.Destroy(roof);
 
             var bush = new GameObject("Bush01") { layer = LayerMask.NameToLayer("Default") };
-            bush.transform.position = At(-1.2f, 0f, TestHost.Ground + 0.5f);
+            bush.transform.position = At(-1.2f, 0f, 0.5f);
             bush.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1f, 0.6f);
             Assert.False(Detects(At(0f, 32f)));
             Object.Destroy(bush);
@@ -128,7 +124,7 @@ namespace VikingAI.Tests
             TestHost.Frames(15);
             Assert.True(Detects(player.transform.position - new Vector3(13f, 0f, 0f), yaw: 270f));
 
-            player.transform.position = At(0f, 0f, 5000f);
+            player.transform.position = new Vector3(0f, 5000f, 0f);
             TestHost.Frames(15);
             Assert.False(Detects(player.transform.position - new Vector3(13f, 0f, 0f), yaw: 270f));
             Assert.True(Detects(player.transform.position - new Vector3(10f, 0f, 0f), yaw: 270f));

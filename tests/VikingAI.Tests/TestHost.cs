@@ -37,6 +37,9 @@ namespace VikingAI.Tests
 
         public string ConfigFile => Path.Combine(ConfigDir, VikingAIPlugin.ModGuid + ".cfg");
 
+        // A point on the flat ground, or up metres above it.
+        public static Vector3 At(float x, float z, float up = 0f) => new Vector3(x, Ground + up, z);
+
         public static void Frames(int count = 1, float dt = 0.02f) => StandInEngine.RunFrames(count, dt);
 
         // A creature as the game builds one, woken only once all is set (so its profile sees its AI and agent type).
